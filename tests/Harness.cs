@@ -1,0 +1,141 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FentaNor.Tests;
+
+// Runs window code on a UI thread of its own. Message boxes are read into Messages and closed;
+// any other modal dialog goes once to Dialog.
+internal sealed class Ui
+{
+    internal readonly List<string> Messages = new();
+    internal Action<Form>? Dialog;
+
+    internal static void Run(Func<Ui, Task> body)
+    {
+        var ui = new Ui();
+        ExceptionDispatchInfo? failure = null;
+        var thread = new Thread(() =>
+        {
+            using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (_, _) => ui.Answer();
+            timer.Start();
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            SynchronizationContext.Current!.Post(async _ =>
+            {
+                try { await body(ui); }
+                catch (Exception e) { failure = ExceptionDispatchInfo.Capture(e); }
+                foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Close();
+                Application.ExitThread();
+            }, null);
+            Application.Run();
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        Assert.True(thread.Join(TimeSpan.FromMinutes(3)), "the window test did not end");
+        failure?.Throw();
+    }
+
+    private void Answer()
+    {
+        foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+        {
+            if (form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(form) is string text)
+            {
+                Messages.Add(form.Text + ": " + text);
+                form.Close();
+            }
+            else if (Dialog is { } dialog)
+            {
+                Dialog = null;
+                dialog(form);
+            }
+        }
+    }
+
+    internal static async Task Until(Func<bool> condition, int seconds = 20)
+    {
+        for (var waited = 0; !condition(); waited += 100)
+        {
+            Assert.True(waited < seconds * 1000, "timed out");
+            await Task.Delay(100);
+        }
+    }
+
+    internal static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
+
+    internal static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(owner)!;
+}
+
+internal static class Programs
+{
+    // The temporary home that the test script makes, with the test certificate in it.
+    internal static readonly string Home = Environment.GetEnvironmentVariable("HOME")!;
+    internal static readonly string Out = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../out"));
+    internal static string Saved => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FentaNor", "nas-url.txt");
+
+    internal static Process Start(string exe, string arguments, string? folder = null)
+    {
+        var info = new ProcessStartInfo("mono", $"\"{Path.Combine(folder ?? Out, exe)}\" {arguments}") { UseShellExecute = false, WorkingDirectory = folder ?? Out };
+        return Process.Start(info)!;
+    }
+}
+
+// A small web server on 127.0.0.1, https with the test certificate unless plain. It keeps each
+// request's path and User-Agent, and answers Answer(path).
+internal sealed class Server : IDisposable
+{
+    private readonly TcpListener listener;
+    internal readonly ConcurrentQueue<string> Requests = new();
+    internal Func<string, (int Status, string Body)> Answer = path => (200, path.StartsWith("/apps/version.json") ? "{\"version\": \"1.8.22\"}" : "<html>FentaNor NAS</html>");
+
+    internal Server(int port = 0, bool plain = false)
+    {
+        listener = new TcpListener(IPAddress.Loopback, port);
+        listener.Start();
+        Task.Run(async () =>
+        {
+            while (true)
+            {
+                var client = await listener.AcceptTcpClientAsync();
+                _ = Task.Run(() => Serve(client, plain));
+            }
+        });
+    }
+
+    internal string Url => $"https://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
+
+    private async Task Serve(TcpClient client, bool plain)
+    {
+        using (client)
+        {
+            Stream stream = client.GetStream();
+            if (!plain)
+            {
+                var ssl = new SslStream(stream);
+                await ssl.AuthenticateAsServerAsync(new X509Certificate2(Path.Combine(Programs.Home, "cert.pfx"), ""));
+                stream = ssl;
+            }
+            var reader = new StreamReader(stream, Encoding.ASCII);
+            var path = (await reader.ReadLineAsync())!.Split(' ')[1];
+            string? line, agent = null;
+            while (!string.IsNullOrEmpty(line = await reader.ReadLineAsync()))
+                if (line!.StartsWith("User-Agent:", StringComparison.OrdinalIgnoreCase)) agent = line.Substring(11).Trim();
+            Requests.Enqueue(path + " " + agent);
+            var (status, body) = Answer(path);
+            var bytes = Encoding.UTF8.GetBytes($"HTTP/1.1 {status} Answer\r\nContent-Length: {Encoding.UTF8.GetByteCount(body)}\r\nConnection: close\r\n\r\n{body}");
+            await stream.WriteAsync(bytes, 0, bytes.Length);
+            await stream.FlushAsync();
+        }
+    }
+
+    public void Dispose() => listener.Stop();
+}
