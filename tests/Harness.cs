@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 
@@ -12,36 +11,46 @@ using System.Text;
 
 namespace FentaNor.Tests;
 
-// Runs window code on a UI thread of its own. Message boxes are read into Messages and closed;
-// any other modal dialog goes once to Dialog.
+// Runs window code on one UI thread for all tests. Message boxes are read into Messages and
+// closed; any other modal dialog goes once to Dialog.
 internal sealed class Ui
 {
     internal readonly List<string> Messages = new();
     internal Action<Form>? Dialog;
+    private static Ui? current;
+    private static readonly SynchronizationContext Context = StartThread();
+
+    private static SynchronizationContext StartThread()
+    {
+        using var ready = new ManualResetEventSlim();
+        SynchronizationContext? context = null;
+        var thread = new Thread(() =>
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (_, _) => current?.Answer();
+            timer.Start();
+            SynchronizationContext.SetSynchronizationContext(context = new WindowsFormsSynchronizationContext());
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return context!;
+    }
 
     internal static void Run(Func<Ui, Task> body)
     {
-        var ui = new Ui();
-        ExceptionDispatchInfo? failure = null;
-        var thread = new Thread(() =>
+        var ui = current = new Ui();
+        var done = new TaskCompletionSource<bool>();
+        Context.Post(async _ =>
         {
-            using var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += (_, _) => ui.Answer();
-            timer.Start();
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            SynchronizationContext.Current!.Post(async _ =>
-            {
-                try { await body(ui); }
-                catch (Exception e) { failure = ExceptionDispatchInfo.Capture(e); }
-                foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Close();
-                Application.ExitThread();
-            }, null);
-            Application.Run();
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromMinutes(3)), "the window test did not end");
-        failure?.Throw();
+            try { await body(ui); done.SetResult(true); }
+            catch (Exception e) { done.SetException(e); }
+            foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Close();
+        }, null);
+        Assert.True(((IAsyncResult)done.Task).AsyncWaitHandle.WaitOne(TimeSpan.FromMinutes(3)), "the window test did not end");
+        done.Task.GetAwaiter().GetResult();
     }
 
     private void Answer()

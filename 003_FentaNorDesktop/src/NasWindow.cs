@@ -42,6 +42,7 @@ internal sealed class NasWindow : Form
         toolbar.Controls.Add(reload);
         toolbar.Controls.Add(address);
         Controls.Add(web);
+        Controls.Add(toolbar);
         Controls.Add(splash);
         Controls.Add(updateView);
         splash.BringToFront();
@@ -105,13 +106,13 @@ internal sealed class NasWindow : Form
                 }
                 if ((!e.IsSuccess || errorPage) && !recoveryAttempted)
                 {
-                    recoveryAttempted = true;
                     if (!currentUrl.StartsWith(StableEntryUrl, StringComparison.OrdinalIgnoreCase))
                     {
                         currentUrl = StableEntryUrl;
                         web.CoreWebView2.Navigate(currentUrl);
                         return;
                     }
+                    recoveryAttempted = true;
                     var discovered = await DiscoverTunnelUrl();
                     if (!string.IsNullOrWhiteSpace(discovered))
                     {
@@ -135,7 +136,7 @@ internal sealed class NasWindow : Form
                 if (Uri.TryCreate(e.Uri, UriKind.Absolute, out var uri) && IsNasHost(uri.Host))
                     web.CoreWebView2.Navigate(uri.ToString());
             };
-            if (string.IsNullOrWhiteSpace(currentUrl)) currentUrl = StableEntryUrl;
+            if (string.IsNullOrWhiteSpace(currentUrl)) currentUrl = ReadStartUrl();
             if (Uri.TryCreate(currentUrl, UriKind.Absolute, out var start))
                 web.Source = start;
             else
