@@ -5,7 +5,7 @@ set -e
 cd "$(dirname "$0")"
 dotnet build tests/Tests.csproj -v q -nologo
 runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
-export HOME=$(mktemp -d) PATH="$PWD/stubs:$PATH"
+export HOME=$(mktemp -d) PATH="$PWD/stubs:$PATH" LANG=C.UTF-8
 openssl req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=127.0.0.1 -addext "subjectAltName=DNS:127.0.0.1,DNS:files.example" \
   -keyout "$HOME/key.pem" -out "$HOME/cert.pem" 2>/dev/null
 openssl pkcs12 -export -in "$HOME/cert.pem" -inkey "$HOME/key.pem" -out "$HOME/cert.pfx" -passout pass: \

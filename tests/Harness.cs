@@ -91,10 +91,26 @@ internal static class Programs
     internal static readonly string Out = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../out"));
     internal static string Saved => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FentaNor", "nas-url.txt");
 
-    internal static Process Start(string exe, string arguments, string? folder = null)
+    internal static Process Start(string exe, string arguments, string? folder = null, string? home = null)
     {
         var info = new ProcessStartInfo("mono", $"\"{Path.Combine(folder ?? Out, exe)}\" {arguments}") { UseShellExecute = false, WorkingDirectory = folder ?? Out };
+        if (home != null) info.EnvironmentVariables["HOME"] = home;
         return Process.Start(info)!;
+    }
+
+    internal static string Temp()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        Directory.CreateDirectory(path);
+        return path;
+    }
+
+    internal static string Sh(string command)
+    {
+        using var shell = Process.Start(new ProcessStartInfo("sh", $"-c \"{command.Replace("\"", "\\\"")}\"") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var output = shell.StandardOutput.ReadToEnd();
+        shell.WaitForExit();
+        return output;
     }
 }
 
