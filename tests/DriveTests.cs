@@ -96,6 +96,7 @@ public class DriveTests
             fields[0].Text = "nas";
             connect.PerformClick();
             Assert.Equal("FentaNor: 아이디와 비밀번호를 입력하세요.", ui.Messages.Single());
+            Assert.True(connect.Enabled);
             fields[1].Text = "secret";
             Programs.Sh("mount --bind /dev/null /dev/fuse");
             connect.PerformClick();
