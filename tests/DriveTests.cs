@@ -6,12 +6,15 @@ namespace FentaNor.Tests;
 
 public class DriveTests
 {
-    private static string Remote()
+    // A folder with hello.txt in it, for a remote to serve.
+    private static string Files()
     {
         var files = Programs.Temp();
         File.WriteAllText(Path.Combine(files, "hello.txt"), "hi");
-        return $"[fentanor]\ntype = alias\nremote = {files}\n";
+        return files;
     }
+
+    private static string Remote() => $"[fentanor]\ntype = alias\nremote = {Files()}\n";
 
     // A folder with the programs as they are installed, and a home whose Drive folder holds the
     // given conf and drive letter.
@@ -81,9 +84,7 @@ public class DriveTests
     [Fact]
     public void MountDialog_NeedsBothFields_ReportsAFailedMount_AndMountsTheFirstFreeLetter() => Ui.Run(async ui =>
     {
-        var files = Programs.Temp();
-        File.WriteAllText(Path.Combine(files, "hello.txt"), "hi");
-        using var webdav = Process.Start("rclone", $"serve webdav {files} --addr 127.0.0.1:443 --baseurl /dav --user nas --pass secret --cert {Programs.Home}/cert.pem --key {Programs.Home}/key.pem");
+        using var webdav = Process.Start("rclone", $"serve webdav {Files()} --addr 127.0.0.1:443 --baseurl /dav --user nas --pass secret --cert {Programs.Home}/cert.pem --key {Programs.Home}/key.pem");
         Environment.SetEnvironmentVariable("SSL_CERT_FILE", Programs.Home + "/cert.pem");
         Environment.CurrentDirectory = Programs.Temp();
         Directory.CreateDirectory("N:\\");
