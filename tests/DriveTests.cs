@@ -82,7 +82,7 @@ public class DriveTests
     }
 
     [Fact]
-    public void MountDialog_NeedsBothFields_ReportsAFailedMount_AndMountsTheFirstFreeLetter() => Ui.Run(async ui =>
+    public void MountDialog_NeedsBothFields_ReportsAFailedMount_EndsATimedOutOne_AndMountsTheFirstFreeLetter() => Ui.Run(async ui =>
     {
         using var webdav = Process.Start("rclone", $"serve webdav {Files()} --addr 127.0.0.1:443 --baseurl /dav --user nas --pass secret --cert {Programs.Home}/cert.pem --key {Programs.Home}/key.pem");
         Environment.SetEnvironmentVariable("SSL_CERT_FILE", Programs.Home + "/cert.pem");
@@ -104,6 +104,13 @@ public class DriveTests
             await Ui.Until(() => connect.Enabled && ui.Messages.Count == 2);
             Programs.Sh("umount /dev/fuse");
             Assert.Equal("FentaNor 드라이브: 로그인 정보 또는 드라이버 설치 상태를 확인하세요.", ui.Messages[1]);
+            // A name that is no drive keeps the stand-in from making O:, so the wait runs out.
+            Programs.Sh("ln -s /nonexistent 'O:\\'");
+            connect.PerformClick();
+            await Ui.Until(() => connect.Enabled && ui.Messages.Count == 3);
+            Assert.Equal("FentaNor 드라이브: 드라이브 연결 시간이 초과되었습니다.", ui.Messages[2]);
+            await Ui.Until(() => !Programs.Sh("ps -eo args").Contains("rclone.exe mount :webdav:"), 2);
+            File.Delete("O:\\");
             connect.PerformClick();
             await Ui.Until(() => File.Exists("O:\\/hello.txt"));
         }

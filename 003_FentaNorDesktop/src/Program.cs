@@ -60,8 +60,8 @@ internal sealed class DriveMountWindow : Form
             // returns before the drive letter appears.
             for (var i = 0; i < 40 && !Directory.Exists(letter + "\\"); i++) await Task.Delay(250);
             // An exited mount process means rclone gave up itself, so the message points at login
-            // or driver; a still-running one means only the wait ran out.
-            if (!Directory.Exists(letter + "\\")) throw new InvalidOperationException(mount.HasExited ? "로그인 정보 또는 드라이버 설치 상태를 확인하세요." : "드라이브 연결 시간이 초과되었습니다.");
+            // or driver; a still-running one means only the wait ran out, and it is ended.
+            if (!Directory.Exists(letter + "\\")) { var exited = mount.HasExited; if (!exited) mount.Kill(); throw new InvalidOperationException(exited ? "로그인 정보 또는 드라이버 설치 상태를 확인하세요." : "드라이브 연결 시간이 초과되었습니다."); }
             Process.Start(new ProcessStartInfo("explorer.exe", $"\"{letter}\\\"") { UseShellExecute = true }); Close();
         }
         catch (Exception ex) { status.Text = "연결 실패"; MessageBox.Show(this, ex.Message, "FentaNor 드라이브", MessageBoxButtons.OK, MessageBoxIcon.Error); connect.Enabled = true; }
