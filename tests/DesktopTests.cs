@@ -108,13 +108,15 @@ public class DesktopTests
     });
 
     [Fact]
-    public void Recovery_TriesTheEntry_ThenFindsTheNasOnLoopback() => Ui.Run(async _ =>
+    public void Recovery_TriesTheEntry_ThenFindsTheNasOnLoopback_AndTrustsOnlyItsTunnel() => Ui.Run(async _ =>
     {
         using var finder = new Server(8000, plain: true) { Answer = _ => (200, "{\"public_url\": \"https://nas-1.trycloudflare.com/x\"}") };
         using var window = Show(Link("https://127.0.0.1:1/"));
         await Ui.Until(() => Web(window).Source?.Host == "nas-1.trycloudflare.com");
         Assert.Equal("https://nas-1.trycloudflare.com/", File.ReadAllText(Programs.Saved));
         Assert.StartsWith("/api/config ", finder.Requests.Single());
+        var isNasHost = typeof(NasWindow).GetMethod("IsNasHost", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        Assert.Equal(new object[] { true, false }, new[] { "nas-1.trycloudflare.com", "nas-2.trycloudflare.com" }.Select(host => isNasHost.Invoke(window, new object[] { host })));
     });
 
     [Fact]

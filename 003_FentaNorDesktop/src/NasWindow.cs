@@ -237,8 +237,7 @@ internal sealed class NasWindow : Form
     private bool IsNasHost(string host)
     {
         if (host.Equals("storage-home.example", StringComparison.OrdinalIgnoreCase)) return true;
-        if (Uri.TryCreate(currentUrl, UriKind.Absolute, out var current) && host.Equals(current.Host, StringComparison.OrdinalIgnoreCase)) return true;
-        return host.EndsWith(".trycloudflare.com", StringComparison.OrdinalIgnoreCase);
+        return Uri.TryCreate(currentUrl, UriKind.Absolute, out var current) && host.Equals(current.Host, StringComparison.OrdinalIgnoreCase);
     }
     private async Task CheckForUpdate()
     {
