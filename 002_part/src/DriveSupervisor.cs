@@ -78,7 +78,7 @@ internal static class DriveSupervisor
                                 UseShellExecute = false,
                                 CreateNoWindow = true,
                                 WorkingDirectory = baseDir
-                            });
+                            })?.Dispose();
                         }
                     }
                 }

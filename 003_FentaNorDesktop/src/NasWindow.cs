@@ -123,7 +123,7 @@ internal sealed class NasWindow : Form
                     }
                 }
                 if (e.IsSuccess && Uri.TryCreate(web.Source?.ToString(), UriKind.Absolute, out var uri))
-                    currentUrl = uri.GetLeftPart(UriPartial.Authority).TrimEnd('/');
+                    currentUrl = uri.GetLeftPart(UriPartial.Authority).TrimEnd('/') + "/";
                 if (e.IsSuccess && !updateChecked)
                 {
                     updateChecked = true;
@@ -155,7 +155,7 @@ internal sealed class NasWindow : Form
     }
     internal static Image LoadLogo()
     {
-        using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("FentaNor.Logo.png");
+        var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("FentaNor.Logo.png");
         return stream == null ? new Bitmap(1, 1) : new Bitmap(stream);
     }
     private string ReadStartUrl()
