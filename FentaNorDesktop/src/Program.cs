@@ -24,10 +24,10 @@ internal sealed class DriveMountWindow : Form
     internal DriveMountWindow()
     {
         Text = "FentaNor 파일 탐색기 연결"; ClientSize = new Size(390, 245); StartPosition = FormStartPosition.CenterScreen; FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false; BackColor = Color.FromArgb(20, 24, 29); ForeColor = Color.White; Font = new Font("Segoe UI", 10);
-        var h = new Label { Text = "FentaNor 드라이브 연결", Font = new Font("Segoe UI Semibold", 16), AutoSize = true, Location = new Point(28, 22) };
-        var u = new Label { Text = "아이디", AutoSize = true, Location = new Point(28, 68) }; user.Location = new Point(28, 90);
-        var p = new Label { Text = "비밀번호", AutoSize = true, Location = new Point(28, 124) }; password.Location = new Point(28, 146);
-        connect.Location = new Point(238, 190); status.Location = new Point(28, 200); Controls.AddRange([h, u, user, p, password, status, connect]); AcceptButton = connect;
+        var heading = new Label { Text = "FentaNor 드라이브 연결", Font = new Font("Segoe UI Semibold", 16), AutoSize = true, Location = new Point(28, 22) };
+        var userLabel = new Label { Text = "아이디", AutoSize = true, Location = new Point(28, 68) }; user.Location = new Point(28, 90);
+        var passwordLabel = new Label { Text = "비밀번호", AutoSize = true, Location = new Point(28, 124) }; password.Location = new Point(28, 146);
+        connect.Location = new Point(238, 190); status.Location = new Point(28, 200); Controls.AddRange([heading, userLabel, user, passwordLabel, password, status, connect]); AcceptButton = connect;
         connect.Click += async (_, _) => await MountAsync();
     }
     private async Task MountAsync()

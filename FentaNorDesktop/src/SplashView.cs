@@ -66,18 +66,15 @@ internal sealed class SplashView : Control
         var centerY = Height / 2 - logoSize / 2 - 36;
 
         using var tinted = new ImageAttributes();
-        var matrix = new ColorMatrix { Matrix33 = logoAlpha };
-        tinted.SetColorMatrix(matrix);
+        tinted.SetColorMatrix(new ColorMatrix { Matrix33 = logoAlpha });
         g.DrawImage(logo, new Rectangle(left, centerY, logoSize, logoSize), 0, 0, logo.Width, logo.Height, GraphicsUnit.Pixel, tinted);
 
         using var font = new Font("Bahnschrift SemiCondensed", 30, FontStyle.Regular);
         using var small = new Font("Segoe UI", 8.5f);
         using var titleBrush = new SolidBrush(Color.FromArgb((int)(235 * logoAlpha), 225, 235, 255));
         using var textBrush = new SolidBrush(Color.FromArgb((int)(205 * textAlpha), 145, 165, 201));
-        var title = "FentaNor";
-        var subtitle = "개인 네트워크 저장소";
-        g.DrawString(title, font, titleBrush, left + logoSize + 22, centerY + 20);
-        g.DrawString(subtitle, small, textBrush, left + logoSize + 25, centerY + 69);
+        g.DrawString("FentaNor", font, titleBrush, left + logoSize + 22, centerY + 20);
+        g.DrawString("개인 네트워크 저장소", small, textBrush, left + logoSize + 25, centerY + 69);
 
         var trackY = centerY + logoSize + 38;
         var trackW = 210;
